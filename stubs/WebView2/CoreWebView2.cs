@@ -65,12 +65,14 @@ namespace Microsoft.Web.WebView2.Core {
     public CoreWebView2Settings Settings { get; } = new CoreWebView2Settings();
     public string Source { get; private set; } = "about:blank";
     public event EventHandler<CoreWebView2NavigationStartingEventArgs> NavigationStarting;
-    public event EventHandler<CoreWebView2NavigationStartingEventArgs> FrameNavigationStarting;
     public event EventHandler<CoreWebView2NavigationCompletedEventArgs> NavigationCompleted;
     public event EventHandler<CoreWebView2WebMessageReceivedEventArgs> WebMessageReceived;
     public event EventHandler<CoreWebView2NewWindowRequestedEventArgs> NewWindowRequested;
+#pragma warning disable 67 // Never raised here: frames, downloads and permissions are not handed on.
+    public event EventHandler<CoreWebView2NavigationStartingEventArgs> FrameNavigationStarting;
     public event EventHandler<CoreWebView2DownloadStartingEventArgs> DownloadStarting;
     public event EventHandler<CoreWebView2PermissionRequestedEventArgs> PermissionRequested;
+#pragma warning restore 67
 
     CoreWebView2(Process browser, Action<byte[]> paint) {
       this.browser = browser;
