@@ -86,9 +86,12 @@ namespace Microsoft.Web.WebView2.Core {
     /// </summary>
     internal static async Task<CoreWebView2> StartAsync(CoreWebView2Environment environment, Size size, Action<byte[]> paint) {
       Directory.CreateDirectory(environment.UserDataFolder);
-      Process browser = new Process { StartInfo = new ProcessStartInfo("chromium",
+      // Chromium runs under sh, which ends it once this process closes sh's input: on Dispose, or
+      // when this process ends in any way.
+      Process browser = new Process { StartInfo = new ProcessStartInfo("sh",
+        "-c 'exec 3<&0; chromium \"$@\" <&- & pid=$!; { read line <&3; kill $pid; } & wait $pid' sh " +
         "--headless --no-sandbox --disable-gpu --no-first-run --disable-background-networking --disable-component-update --disable-sync " +
-        "--remote-debugging-port=0 --user-data-dir=\"" + environment.UserDataFolder + "\" about:blank") { UseShellExecute = false, RedirectStandardError = true } };
+        "--remote-debugging-port=0 --user-data-dir=\"" + environment.UserDataFolder + "\" about:blank") { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardError = true } };
       TaskCompletionSource<string> listening = new TaskCompletionSource<string>();
       browser.ErrorDataReceived += (sender, args) => {
         if (args.Data != null && args.Data.StartsWith("DevTools listening on ", StringComparison.Ordinal)) listening.TrySetResult(args.Data.Substring(22));
@@ -207,7 +210,8 @@ namespace Microsoft.Web.WebView2.Core {
 
     public void Dispose() {
       socket.Dispose();
-      try { if (!browser.HasExited) { browser.Kill(); browser.WaitForExit(5000); } } catch (InvalidOperationException) { }
+      browser.StandardInput.Close();
+      browser.WaitForExit(5000);
       browser.Dispose();
     }
   }

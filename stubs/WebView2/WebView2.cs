@@ -12,8 +12,9 @@ using Microsoft.Web.WebView2.Core;
 namespace Microsoft.Web.WebView2.WinForms {
   public class WebView2 : Control {
     static readonly Dictionary<Keys, string> EditKeys = new Dictionary<Keys, string> {
-      { Keys.Back, "Backspace" }, { Keys.Delete, "Delete" }, { Keys.Left, "ArrowLeft" }, { Keys.Right, "ArrowRight" }, { Keys.Up, "ArrowUp" }, { Keys.Down, "ArrowDown" },
-      { Keys.Home, "Home" }, { Keys.End, "End" }, { Keys.Tab, "Tab" }, { Keys.Enter, "Enter" } };
+      { Keys.Back, "Backspace" }, { Keys.Delete, "Delete" }, { Keys.Left, "ArrowLeft" }, { Keys.Right, "ArrowRight" },
+      { Keys.Up, "ArrowUp" }, { Keys.Down, "ArrowDown" }, { Keys.Home, "Home" }, { Keys.End, "End" }, { Keys.Tab, "Tab" },
+      { Keys.Enter, "Enter" } };
     Image frame;
 
     public WebView2() {
