@@ -76,7 +76,7 @@ internal sealed class ZapretEngine : IDisposable {
 
     internal ZapretEngine(string testRoot = null) {
         test = testRoot != null;
-        root=testRoot ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),"R Zapret","engine-1.10.4");
+        root=testRoot ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),"R Zapret","engine-"+UpstreamVersion);
         settingsPath=Path.Combine(root,"settings.json");
         settings=new Settings {profile="general",game="disabled",tcp="1024-65535",udp="1024-65535",ipset="none",auto=true,discordFake="",gameFake=""};
         RejectReparse(root);
@@ -245,7 +245,7 @@ internal sealed class ZapretEngine : IDisposable {
         // The profile is stored beside the service key so OwnedService can report it. If storing
         // it or starting the service fails, the service is stopped and deleted before the
         // exception is rethrown.
-        try { using(RegistryKey key=Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\RZapret",true)) key.SetValue("RZapretProfile",settings.profile); StartService(); }
+        try { using(RegistryKey key=Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\"+ServiceName,true)) key.SetValue("RZapretProfile",settings.profile); StartService(); }
         catch { StopService(); Sc("delete",ServiceName); throw; }
     }
     void GuardOtherWinws() {
@@ -317,7 +317,7 @@ internal sealed class ZapretEngine : IDisposable {
         string latest=network.GetStringAsync(Project+"version.txt").GetAwaiter().GetResult().Trim();
         Version latestVersion,installed=new Version(UpstreamVersion);
         if(!Version.TryParse(latest,out latestVersion)) throw new IOException("Сервер вернул неизвестный номер версии.");
-        return latestVersion>installed ? "Доступен релиз Flowseal "+latest+"." : "Установлен актуальный пакет Flowseal 1.10.4.";
+        return latestVersion>installed ? "Доступен релиз Flowseal "+latest+"." : "Установлен актуальный пакет Flowseal "+UpstreamVersion+".";
     }
     void Save(Settings next) {
         // Settings are swapped before files and the service command are rewritten. Any failure
@@ -420,7 +420,7 @@ internal sealed class ZapretEngine : IDisposable {
     void ApplyFake(string active,string selected) { Write(Path.Combine(root,"bin",active),files["bin/"+(selected.Length==0 ? active : selected)]); }
     string OwnedService() {
         if(test) return "";
-        using(RegistryKey key=Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\"+ServiceName)) {
+        using(RegistryKey key=Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\"+ServiceName)) {
             if(key==null) return "";
             string image=key.GetValue("ImagePath") as string ?? "";
             // A service with this name whose image is not this install's quoted binary is treated
