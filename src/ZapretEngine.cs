@@ -124,11 +124,11 @@ internal sealed class ZapretEngine : IDisposable {
                 // space, and "^!" drops its escape. The result is one argument line with only the
                 // four known placeholders left in it.
                 string args=Regex.Replace(command.Groups[1].Value,@"\^[ \t]*\r?\n[ \t]*"," ").Replace("^!","!").Trim();
-                string placeholders=Regex.Replace(args,@"%(?:BIN|LISTS|GameFilterTCP|GameFilterUDP)%","");
+                string leftover=Regex.Replace(args,@"%(?:BIN|LISTS|GameFilterTCP|GameFilterUDP)%","");
                 // Any leftover percent sign, caret or line break means the script uses batch
                 // syntax the plain substitution in Arguments cannot reproduce, so the whole bundle
                 // is rejected rather than running a half-expanded command.
-                if(!args.StartsWith("--wf-tcp=",StringComparison.Ordinal) || placeholders.IndexOfAny(new[]{'\r','\n','%','^'}) >= 0) throw new InvalidDataException("Неподдерживаемый профиль "+stem);
+                if(!args.StartsWith("--wf-tcp=",StringComparison.Ordinal) || leftover.IndexOfAny(new[]{'\r','\n','%','^'}) >= 0) throw new InvalidDataException("Неподдерживаемый профиль "+stem);
                 profiles.Add(stem,args);
             }
         // A bundle missing a profile or the filter executable is rejected as a whole. Profiles and
@@ -307,8 +307,8 @@ internal sealed class ZapretEngine : IDisposable {
         StopManual(); Prepare(); ApplyFiles(); Dictionary<string,Check> result=new Dictionary<string,Check>();
         try {
             foreach(string name in profiles.Keys) {
-                StartManual(name); int?[] network=ProbeServices();
-                result.Add(name,new Check { discord=network[0],youtube=network[1] }); StopManual();
+                StartManual(name); int?[] reached=ProbeServices();
+                result.Add(name,new Check { discord=reached[0],youtube=reached[1] }); StopManual();
             }
         } finally { StopManual(); if(original!=null) StartManual(original); }
         return result;
@@ -372,8 +372,8 @@ internal sealed class ZapretEngine : IDisposable {
             message="Открыл новые записи для просмотра. Системный hosts не изменён."; break;
         case "version": message=UpdateVersion(); break;
         case "diagnose":
-            int?[] diagnoseNetwork=ProbeServices();
-            message="HTTPS: Discord "+(diagnoseNetwork[0].HasValue ? "ответил" : "без ответа")+", YouTube "+(diagnoseNetwork[1].HasValue ? "ответил" : "без ответа")+". Служба: "+(OwnedService()=="" ? "не установлена" : ServiceRunning() ? "работает" : "остановлена")+". Найдено процессов winws: "+CountWinws()+".";
+            int?[] reached=ProbeServices();
+            message="HTTPS: Discord "+(reached[0].HasValue ? "ответил" : "без ответа")+", YouTube "+(reached[1].HasValue ? "ответил" : "без ответа")+". Служба: "+(OwnedService()=="" ? "не установлена" : ServiceRunning() ? "работает" : "остановлена")+". Найдено процессов winws: "+CountWinws()+".";
             break;
         case "state": break;
         default: throw new ArgumentException("Неизвестное действие.");
