@@ -200,7 +200,7 @@ internal sealed class ZapretWindow : Form {
       string payload = message.ContainsKey("payload") ? json.Serialize(message["payload"]) : "null";
       // The engine runs on a worker thread. After the await, execution returns to the UI thread,
       // so Reply touches the browser safely.
-      object data = await Task.Run<object>(() => engine.Execute(action, payload));
+      object data = await Task.Run(() => engine.Execute(action, payload));
       Reply(new { id, data });
     } catch (Exception error) {
       Reply(new { id, error = error.Message });
